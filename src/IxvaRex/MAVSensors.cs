@@ -8,10 +8,9 @@ namespace torsaFen.IxvaRex
     class MAVSensors
     {
         /// <summary>
-        /// The four bits here are a placeholder: SetValue replaces the array with 32 bits, and
-        /// every property reads false until it is called.
+        /// All 32 bits read false until SetValue replaces the array with the received mask.
         /// </summary>
-        BitArray bitArray = new BitArray(4);
+        BitArray bitArray = new BitArray(32);
 
         public MAVSensors()
         {

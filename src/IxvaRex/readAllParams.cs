@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using torsaFen.GDCommon;
-using Translate;
 
 namespace torsaFen.IxvaRex
 {
