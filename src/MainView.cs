@@ -197,8 +197,7 @@ namespace torsaFen
             }
 
             ui.CurrentState = isOn;
-            string relayName = relayKey;
-            ui.StateLabel.Text = $"{relayName}: is " + (isOn ? "ON" : "OFF");
+            ui.StateLabel.Text = $"{relayKey}: is " + (isOn ? "ON" : "OFF");
             Color relayOnColor = isDayMode ? Color.Orange : Color.Red;
             ui.StateLabel.ForeColor = isOn ? relayOnColor : RelayTextOffColor;
             // Text is set first, so PreferredWidth already reflects it; the width never drops

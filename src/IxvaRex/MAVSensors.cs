@@ -56,13 +56,11 @@ namespace torsaFen.IxvaRex
         /// </summary>
         private int ConvertValuetoBitmaskOffset(int input) // covert Hex value to Bitmask offset
         {
-            int inputvalue = 0;
             // Only offsets up to 31 are tried because the array built in SetValue holds exactly 32
             // bits.
             for (int offset = 0; offset < 32; offset++)
             {
-                inputvalue = 0x01 << offset;
-                if (input == inputvalue)
+                if (input == 0x01 << offset)
                     return offset;
             }
             return 0; //fail
