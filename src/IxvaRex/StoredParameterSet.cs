@@ -29,13 +29,13 @@ namespace torsaFen.IxvaRex
 
         private static string Folder
         {
-            get { return System.IO.Path.Combine(Utilities.Settings.GetUserDataDirectory(), "VehicleData", "ParameterSets"); }
+            get { return Path.Combine(Utilities.Settings.GetUserDataDirectory(), "VehicleData", "ParameterSets"); }
         }
 
         private static string FileOf(string autopilotId)
         {
             // The autopilot id is used as the file name without changes.
-            return System.IO.Path.Combine(Folder, autopilotId + ".json");
+            return Path.Combine(Folder, autopilotId + ".json");
         }
 
         public static StoredParameterSet Load(string autopilotId)

@@ -120,8 +120,8 @@ namespace torsaFen.IxvaRex
                 uint? hash = HashOfList();
                 MainView.log.Info("Parameters: autopilot " + (uavId ?? "unknown") +
                     ", hash of the list " + (hash == null ? "not received" : hash.ToString()) +
-                    ", " + "count " + mav.ParamsCount +
-                    ", " + "stored set " + (stored == null ? "none" : "hash " + stored.Hash + " count " + stored.ParamCount + " of " + stored.StoredAt.ToString("yyyy-MM-dd HH:mm")));
+                    ", count " + mav.ParamsCount +
+                    ", stored set " + (stored == null ? "none" : "hash " + stored.Hash + " count " + stored.ParamCount + " of " + stored.StoredAt.ToString("yyyy-MM-dd HH:mm")));
 
                 // Both the hash and the count must match. A list whose hash never arrived (null)
                 // never matches a stored set.
